@@ -43,6 +43,10 @@ namespace ChestAPI
         public string Biome;
         public OwnerDto Owner;
         /// <summary>
+        /// True when a creator id was found for the chest, that is when it has an Owner.
+        /// </summary>
+        public bool PlayerPlaced => Owner != null;
+        /// <summary>
         /// False for snapshots rebuilt from saved world data and for containers whose live object
         /// has been destroyed.
         /// </summary>

@@ -1,0 +1,9 @@
+// Stand-in for HarmonyX's Harmony.UnpatchSelf, which the plug-in calls and Lib.Harmony lacks.
+namespace HarmonyLib
+{
+    public static class HarmonyExtensions
+    {
+        // Removes every patch that this Harmony instance made.
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
