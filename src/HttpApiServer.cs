@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ChestAPI
 {
@@ -92,7 +93,18 @@ namespace ChestAPI
                 // need an id.
                 if (path.Equals("/api/chests", StringComparison.OrdinalIgnoreCase))
                 {
-                    var chests = ChestRegistry.Instance.GetAll();
+                    // This version has no setting for named areas or player names, so area= and
+                    // owner=<name> get the filter's own errors.
+                    ChestFilter filter = ChestFilter.Parse(context.Request.QueryString, false, null, null, null, out string filterError);
+                    if (filter == null)
+                    {
+                        WriteJson(context, 400, new ErrorResponse { Error = filterError });
+                        return;
+                    }
+                    var chests = filter.Apply(ChestRegistry.Instance.GetAll());
+                    // Copies, so the registry's snapshots keep their items.
+                    if (!filter.IncludeItems)
+                        chests = chests.Select(c => { var copy = JObject.FromObject(c).ToObject<ChestDto>(); copy.Items = null; return copy; }).ToList();
                     WriteJson(context, 200, new ChestListResponse
                     {
                         Count = chests.Count,
