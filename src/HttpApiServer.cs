@@ -127,10 +127,12 @@ namespace ChestAPI
                     return;
                 }
 
-                if (path.StartsWith("/api/items/", StringComparison.OrdinalIgnoreCase) && path.EndsWith("/count", StringComparison.OrdinalIgnoreCase))
+                // The length test keeps at least one character for the prefab, so "/api/items/count"
+                // falls through to the unknown-endpoint answer.
+                if (path.StartsWith("/api/items/", StringComparison.OrdinalIgnoreCase) && path.EndsWith("/count", StringComparison.OrdinalIgnoreCase)
+                    && path.Length > "/api/items/".Length + "/count".Length)
                 {
-                    // For "/api/items/Wood/count" this yields "Wood". A path of exactly
-                    // "/api/items/count" makes the length negative and ends in the 500 response.
+                    // For "/api/items/Wood/count" this yields "Wood".
                     string prefab = path.Substring("/api/items/".Length, path.Length - "/api/items/".Length - "/count".Length);
                     prefab = Uri.UnescapeDataString(prefab);
 
