@@ -52,12 +52,11 @@ public static class Host
         ZDOMan.instance = new ZDOMan();
         foreach (JToken obj in world["objects"])
         {
-            string[] id = ((string)obj["id"]).Split(':');
             float[] pos = obj["position"].ToObject<float[]>();
             float[] rot = obj["rotation"]?.ToObject<float[]>() ?? new float[3];
             var zdo = new ZDO
             {
-                m_uid = new ZDOID(long.Parse(id[0]), uint.Parse(id[1])),
+                m_uid = Id(obj),
                 m_prefab = ((string)obj["prefab"]).GetStableHashCode(),
                 m_position = new Vector3(pos[0], pos[1], pos[2]),
                 m_rotation = Quaternion.Euler(rot[0], rot[1], rot[2]),
@@ -85,12 +84,19 @@ public static class Host
 
         foreach (JToken obj in world["objects"].Where(o => (bool?)o["loaded"] == true))
         {
-            ZDO zdo = ZDOMan.instance.m_objectsByID.Values.First(z => z.m_uid.ToString() == (string)obj["id"]);
+            ZDO zdo = ZDOMan.instance.m_objectsByID[Id(obj)];
             GameObject live = Build((string)obj["prefab"] + "(Clone)", prefabs[(string)obj["prefab"]], zdo);
             live.GetComponent<Container>().m_privacy = Enum.Parse<Container.PrivacySetting>((string)obj["privacy"] ?? "Public");
             live.SetActive(true);
             Live[zdo.m_uid.ToString()] = live;
         }
+    }
+
+    // "<user>:<id>", as ZDOID writes it.
+    private static ZDOID Id(JToken obj)
+    {
+        string[] id = ((string)obj["id"]).Split(':');
+        return new ZDOID(long.Parse(id[0]), uint.Parse(id[1]));
     }
 
     // An inactive object with a ZNetView (when it has a ZDO), a Piece (when the prefab names one) and
