@@ -120,13 +120,14 @@ public static class Host
     private static void AddItem(Inventory inventory, string prefab, int stack)
     {
         JToken shared = _items[prefab];
-        int slot = Enumerable.Range(0, inventory.GetWidth() * inventory.GetHeight())
-            .First(s => !inventory.GetAllItems().Any(i => i.m_gridPos.x == s % inventory.GetWidth() && i.m_gridPos.y == s / inventory.GetWidth()));
+        int width = inventory.GetWidth();
+        int slot = Enumerable.Range(0, width * inventory.GetHeight())
+            .First(s => !inventory.GetAllItems().Any(i => i.m_gridPos.x == s % width && i.m_gridPos.y == s / width));
         var item = new ItemDrop.ItemData
         {
             m_dropPrefab = new GameObject(prefab),
             m_stack = stack,
-            m_gridPos = new Vector2i(slot % inventory.GetWidth(), slot / inventory.GetWidth()),
+            m_gridPos = new Vector2i(slot % width, slot / width),
         };
         item.m_shared.m_name = (string)shared["name"];
         item.m_shared.m_maxStackSize = (int)shared["max"];
