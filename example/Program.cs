@@ -48,7 +48,7 @@ public static class Host
         foreach (JToken peer in world["peers"])
             ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = (long)peer["uid"], m_playerName = (string)peer["name"] });
 
-        // The saved world: one ZDO per object, its items saved as Container.Save saves them.
+        // The saved world: one ZDO per object, its items saved as Container.Save saves them, as text.
         ZDOMan.instance = new ZDOMan();
         foreach (JToken obj in world["objects"])
         {
@@ -69,7 +69,7 @@ public static class Host
                 foreach (JToken item in obj["items"]) AddItem(inventory, (string)item["prefab"], (int)item["stack"]);
                 var package = new ZPackage();
                 inventory.Save(package);
-                zdo.Set("items", package.GetArray());
+                zdo.Set("items", package.GetBase64());
             }
             ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
         }

@@ -237,12 +237,13 @@ namespace ChestAPI
                 // live object.
                 Inventory inventory = new Inventory(prefab.name, null, width, height);
 
-                byte[] itemsBytes = zdo.GetByteArray("items", null);
+                // The game stores the payload as text, so it is read as a string.
+                string itemsData = zdo.GetString("items", "");
                 // A missing or empty payload leaves the inventory empty, producing a snapshot with
                 // zero items rather than a failure.
-                if (itemsBytes != null && itemsBytes.Length > 0)
+                if (!string.IsNullOrEmpty(itemsData))
                 {
-                    inventory.Load(new ZPackage(itemsBytes));
+                    inventory.Load(new ZPackage(itemsData));
                 }
 
                 var dto = new ChestDto

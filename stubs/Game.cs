@@ -52,9 +52,9 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public Quaternion GetRotation() => m_rotation;
     public long GetLong(string name, long defaultValue) => m_values.TryGetValue(name, out object value) ? (long)value : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue) => m_values.TryGetValue(name, out object value) ? (byte[])value : defaultValue;
+    public string GetString(string name, string defaultValue) => m_values.TryGetValue(name, out object value) && value is string text ? text : defaultValue;
     public void Set(string name, long value) => m_values[name] = value;
-    public void Set(string name, byte[] value) => m_values[name] = value;
+    public void Set(string name, string value) => m_values[name] = value;
 }
 
 public class ZDOMan
@@ -115,13 +115,13 @@ public class Container : MonoBehaviour
     public PrivacySetting m_privacy = PrivacySetting.Public;
     private Inventory m_inventory;
 
-    // Loads the inventory that the ZDO holds.
+    // Loads the inventory that the ZDO holds as text.
     private void Awake()
     {
         m_inventory = new Inventory(gameObject.name, null, m_width, m_height);
         ZNetView view = GetComponent<ZNetView>();
-        byte[] items = view != null && view.IsValid() ? view.GetZDO().GetByteArray("items", null) : null;
-        if (items != null) m_inventory.Load(new ZPackage(items));
+        string items = view != null && view.IsValid() ? view.GetZDO().GetString("items", "") : "";
+        if (items != "") m_inventory.Load(new ZPackage(items));
     }
 
     private void OnDestroy() { }
@@ -134,7 +134,7 @@ public class Container : MonoBehaviour
     {
         var package = new ZPackage();
         m_inventory.Save(package);
-        GetComponent<ZNetView>().GetZDO().Set("items", package.GetArray());
+        GetComponent<ZNetView>().GetZDO().Set("items", package.GetBase64());
     }
 }
 
@@ -218,7 +218,7 @@ public class ItemDrop
     }
 }
 
-// A byte buffer that reads back, in order, what was written to it.
+// A byte buffer that reads back, in order, what was written to it; as text it is base64.
 public class ZPackage
 {
     private readonly MemoryStream m_stream;
@@ -236,7 +236,10 @@ public class ZPackage
         m_reader = new BinaryReader(m_stream);
     }
 
+    public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
+
     public byte[] GetArray() => m_stream.ToArray();
+    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
