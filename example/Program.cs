@@ -141,8 +141,10 @@ public static class Host
         GameObject live = null;
         if (words.Length > 1) Live.TryGetValue(words[1], out live);
 
-        if (words.Length == 2 && words[0] == "unload" && live != null)
+        if (words.Length == 2 && (words[0] == "unload" || words[0] == "destroy") && live != null)
         {
+            // A destroyed chest leaves the saved world too.
+            if (words[0] == "destroy") ZDOMan.instance.m_objectsByID.Remove(live.GetComponent<ZNetView>().GetZDO().m_uid);
             Live.Remove(words[1]);
             UnityEngine.Object.Destroy(live);
         }

@@ -90,6 +90,7 @@ namespace ChestAPI
                 var zdos = objectsById.Values.OfType<ZDO>().ToList();
                 int foundContainers = 0;
                 int newlySeen = 0;
+                var seenKeys = new HashSet<string>();
 
                 foreach (ZDO zdo in zdos)
                 {
@@ -101,6 +102,7 @@ namespace ChestAPI
 
                     // Skip if we already have a fully-loaded snapshot; the Harmony patch owns that.
                     string key = zdo.m_uid.ToString();
+                    seenKeys.Add(key);
                     // A loaded snapshot comes from the live Container and has privacy and owner
                     // detail this path cannot supply, so it must not be overwritten by a partial
                     // one.
@@ -115,6 +117,12 @@ namespace ChestAPI
                         _chests[key] = dto;
                         newlySeen++;
                     }
+                }
+
+                // A container whose ZDO is gone from the world was destroyed, so its snapshot goes too.
+                foreach (string key in _chests.Keys)
+                {
+                    if (!seenKeys.Contains(key)) _chests.TryRemove(key, out _);
                 }
 
                 Plugin.Log?.LogInfo($"[ChestAPI] Persisted-world scan: {foundContainers} container ZDO(s) found, {newlySeen} unloaded snapshot(s) refreshed.");

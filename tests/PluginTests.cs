@@ -105,7 +105,7 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
-    public async Task The_scan_adds_unloaded_chests_from_the_saved_world_and_keeps_live_snapshots()
+    public async Task The_scan_adds_unloaded_chests_from_the_saved_world_keeps_live_snapshots_and_drops_destroyed_ones()
     {
         Start(scan: true);
         DateTime started = DateTime.UtcNow;
@@ -125,6 +125,10 @@ public class PluginTests : IDisposable
         Assert.True((bool)live["Loaded"]);
         Assert.Equal("Public", (string)live["Privacy"]);
         Assert.Equal(HttpStatusCode.NotFound, (await Get("/api/chests/1:5")).Status);
+
+        Host.Handle(_plugin, "destroy 1:2");
+        for (int i = 0; i < 100 && (await Get("/api/chests/1:2")).Status == HttpStatusCode.OK; i++) await Task.Delay(100);
+        Assert.Equal(HttpStatusCode.NotFound, (await Get("/api/chests/1:2")).Status);
     }
 
     [Fact]
