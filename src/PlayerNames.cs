@@ -81,9 +81,19 @@ namespace ChestAPI
                 // The full content goes to a temporary file first and is then moved over the real
                 // one.
                 var tmp = _path + ".tmp";
-                File.WriteAllText(tmp, JsonConvert.SerializeObject(snapshot, Formatting.Indented));
-                if (File.Exists(_path)) File.Delete(_path);
-                File.Move(tmp, _path); // never leave a half-written file behind if the server dies mid-save
+                try
+                {
+                    File.WriteAllText(tmp, JsonConvert.SerializeObject(snapshot, Formatting.Indented));
+                    // Replace swaps the files in one step, so the real file is never missing.
+                    if (File.Exists(_path)) File.Replace(tmp, _path, null);
+                    else File.Move(tmp, _path); // never leave a half-written file behind if the server dies mid-save
+                }
+                catch
+                {
+                    // Nothing was saved, so the next call tries again.
+                    _dirty = true;
+                    throw;
+                }
             }
         }
     }
