@@ -1,7 +1,4 @@
 using HarmonyLib;
-using Newtonsoft.Json;
-using System.Collections.Concurrent;
-using UnityEngine;
 
 namespace ChestAPI
 {
