@@ -26,7 +26,6 @@ namespace ChestAPI
         /// worker threads; all of them must see the same dictionary.
         /// </summary>
         public static readonly ChestRegistry Instance = new ChestRegistry();
-        public ChestRegistry() { }
 
         /// <summary>
         /// Keyed by the ZDO uid string, so a live snapshot and a persisted-world snapshot of the
@@ -56,8 +55,7 @@ namespace ChestAPI
                     if (go == null || go.GetComponent<Container>() == null) continue;
                     // Keyed by the stable name hash because that is the value ZDO.GetPrefab
                     // returns for comparison.
-                    int hash = go.name.GetStableHashCode();
-                    _containerPrefabs[hash] = go;
+                    _containerPrefabs[go.name.GetStableHashCode()] = go;
                 }
 
                 Plugin.Log?.LogInfo($"[ChestAPI] Indexed {_containerPrefabs.Count} container prefab(s).");
@@ -94,9 +92,8 @@ namespace ChestAPI
 
                 foreach (ZDO zdo in zdos)
                 {
-                    int prefab = zdo.GetPrefab();
                     // Non-container ZDOs are dropped here, before any decoding cost is paid.
-                    if (!_containerPrefabs.TryGetValue(prefab, out GameObject prefabGo)) continue;
+                    if (!_containerPrefabs.TryGetValue(zdo.GetPrefab(), out GameObject prefabGo)) continue;
 
                     foundContainers++;
 
@@ -202,8 +199,7 @@ namespace ChestAPI
             Vector3 pos = zdo.GetPosition();
             dto.Position = new Vec3Dto { X = pos.x, Y = pos.y, Z = pos.z };
 
-            Quaternion rotation = zdo.GetRotation();
-            Vector3 euler = rotation.eulerAngles;
+            Vector3 euler = zdo.GetRotation().eulerAngles;
             dto.RotationEuler = new Vec3Dto { X = euler.x, Y = euler.y, Z = euler.z };
 
             dto.Biome = TryGetBiome(pos);
@@ -267,8 +263,7 @@ namespace ChestAPI
                 Vector3 pos = zdo.GetPosition();
                 dto.Position = new Vec3Dto { X = pos.x, Y = pos.y, Z = pos.z };
 
-                Quaternion rotation = zdo.GetRotation();
-                Vector3 euler = rotation.eulerAngles;
+                Vector3 euler = zdo.GetRotation().eulerAngles;
                 dto.RotationEuler = new Vec3Dto { X = euler.x, Y = euler.y, Z = euler.z };
 
                 dto.Biome = TryGetBiome(pos);
@@ -428,8 +423,7 @@ namespace ChestAPI
             {
                 // The world generator may not exist yet early in startup, giving a null biome.
                 if (WorldGenerator.instance == null) return null;
-                Heightmap.Biome biome = WorldGenerator.instance.GetBiome(pos);
-                return biome.ToString();
+                return WorldGenerator.instance.GetBiome(pos).ToString();
             }
             catch { return null; }
         }
