@@ -238,8 +238,7 @@ public class ZPackage
 
     public ZPackage(string base64) : this(Convert.FromBase64String(base64)) { }
 
-    public byte[] GetArray() => m_stream.ToArray();
-    public string GetBase64() => Convert.ToBase64String(GetArray());
+    public string GetBase64() => Convert.ToBase64String(m_stream.ToArray());
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
